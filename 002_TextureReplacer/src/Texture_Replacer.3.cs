@@ -9,7 +9,6 @@ using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using BepInEx.Logging;
-using Il2CppInterop.Runtime.Attributes;
 using Il2CppInterop.Runtime.Injection;
 using Il2Cppmscorlib = Il2CppSystem;
 using System.Collections.Concurrent;

@@ -80,7 +80,7 @@ namespace Texture_Replacer
             Event e = Event.current;
             if (e.type == EventType.KeyDown)
             {
-                if (e.keyCode == KeyCode.F9)
+                if (e.keyCode == KeyCode.F11)
                 {
                     if (e.alt)
                     {
@@ -143,7 +143,7 @@ namespace Texture_Replacer
                         dtStartToast = DateTime.Now;
                     }
                 }
-                else if (select_textures_index > -1 && e.keyCode == KeyCode.F10)
+                else if (select_textures_index > -1 && e.keyCode == KeyCode.F12)
                 {
                     // Switching sets while work is still queued could mix textures from two sets,
                     // so the hotkey is refused until every queue is empty.

@@ -48,7 +48,7 @@ namespace Texture_Replacer
                         {
                             // The id ignores the instance, so one texture shared by many sprites
                             // is queued only once.
-                            string assetNameNoInstID = GetTextureId(tex);
+                            int assetNameNoInstID = GetTextureId(tex);
 
                             if (!IsTexturePendingOrProcessed(assetNameNoInstID))
                             {
@@ -92,7 +92,7 @@ namespace Texture_Replacer
                         Texture2D tex = tp.GetValue(instance, null) as Texture2D;
                         if (tex != null)
                         {
-                            string assetNameNoInstID = GetTextureId(tex);
+                            int assetNameNoInstID = GetTextureId(tex);
                             if (!IsTexturePendingOrProcessed(assetNameNoInstID))
                             {
                                 EnqueuePendingProcessingQueue(new TextureInfo(tex) { Renderer = r, Anima2DComponent = __instance as Component, MaterialIndex = 0, PropertyName = "_MainTex" });
