@@ -15,7 +15,7 @@ namespace Example
 {
     public static class Game
     {
-        public static readonly string[] Kinds = { "MeshRenderer", "Image", "RawImage", "SpriteRenderer", "CanvasRenderer" };
+        public static readonly string[] Kinds = { "MeshRenderer", "Image", "RawImage", "SpriteRenderer", "CanvasRenderer", "CubismRenderer", "SkeletonGraphic", "SpriteMeshInstance" };
 
         private static string shownToast = "";
 
@@ -85,6 +85,16 @@ namespace Example
                     gameObject.AddComponent<Image>().sprite = sprite;
                     gameObject.AddComponent<Selectable>();
                     break;
+                // The game-side libraries are loaded when the first scene that uses them is built.
+                case "CubismRenderer":
+                    GameLibraries.AddCubismModel(gameObject, texture);
+                    break;
+                case "SkeletonGraphic":
+                    GameLibraries.AddSkeletonGraphic(gameObject, texture);
+                    break;
+                case "SpriteMeshInstance":
+                    GameLibraries.AddSpriteMeshInstance(gameObject, sprite);
+                    break;
             }
             return gameObject;
         }
@@ -105,6 +115,7 @@ namespace Example
             if (canvasRenderer != null) return canvasRenderer.GetDrawnTexture();
             SpriteRenderer spriteRenderer = gameObject.GetComponent<SpriteRenderer>();
             if (spriteRenderer != null) return spriteRenderer.sprite?.texture;
+            if (gameObject.transform.GetComponent("CubismRenderer") != null) return GameLibraries.CubismDrawnTexture(gameObject);
             Renderer renderer = gameObject.GetComponent<Renderer>();
             return renderer?.sharedMaterial?.mainTexture;
         }

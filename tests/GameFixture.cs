@@ -38,6 +38,13 @@ namespace Texture_Replacer.Tests
 
         public GameFixture()
         {
+#if IL2CPP
+            // The game-side libraries come with a later scene: 002 looks them up again on a scene change.
+            Scene("Boot", "MeshRenderer", "boot", Red);
+#else
+            // 001 looks the game-side libraries up once, at start: the first scene brings them in.
+            foreach (string kind in new[] { "CubismRenderer", "SkeletonGraphic", "SpriteMeshInstance" }) Scene("Boot", kind, "boot", Red);
+#endif
             Scene("Job02", "MeshRenderer", "hero", Red);
             Scene("Job03", "MeshRenderer", "knight", Red);
             Scene("Job03", "RawImage", "knight", Blue);
@@ -55,6 +62,9 @@ namespace Texture_Replacer.Tests
             Scene("Job08", "Image", "imp", Red);
             Scene("Job09a", "MeshRenderer", "ogre", Red);
             Scene("Job09b", "MeshRenderer", "ogre", Blue);
+            Scene("Job10", "CubismRenderer", "hiyori", Red);
+            Scene("Job11", "SkeletonGraphic", "spineboy", Red);
+            Scene("Job12", "SpriteMeshInstance", "puppet", Red);
             WritePng(Path.Combine(ModImages, "hero.png"), 8, 8, Green);
             WritePng(Path.Combine(ModImages, "monsters", "ogre.png"), 8, 8, Green);
 

@@ -176,6 +176,44 @@ namespace Texture_Replacer.Tests
         }
 
         [Fact]
+        public void Job10_Live2DModelsShowTheReplacementAndAreRefreshed()
+        {
+            fx.AddReplacement("hiyori.png", 8, Green);
+            int refreshed = fx.Count("Invoked LateUpdate on CubismRenderController");
+            fx.Load("Job10");
+            Assert.True(fx.RunUntil(() => fx.Shows("CubismRenderer-hiyori", Green)));
+            Assert.True(fx.RunUntil(() => fx.Count("Invoked LateUpdate on CubismRenderController") > refreshed));
+        }
+
+        [Fact]
+        public void Job11_SpineSkeletonGraphicsShowTheReplacement()
+        {
+            fx.AddReplacement("spineboy.png", 8, Green);
+            fx.Load("Job11");
+            Assert.True(fx.RunUntil(() => fx.Shows("SkeletonGraphic-spineboy", Green)));
+        }
+
+        [Fact]
+        public void Job12_Anima2DSpriteMeshesShowTheReplacement()
+        {
+            fx.AddReplacement("puppet.png", 8, Green);
+            fx.Load("Job12");
+            Assert.True(fx.RunUntil(() => fx.Shows("SpriteMeshInstance-puppet", Green)));
+        }
+
+#if IL2CPP
+        [Fact]
+        public void Il2Cpp_ALibraryMissingAtStartIsFoundOnALaterSceneChange()
+        {
+            fx.Load("Job10");
+            Assert.True(fx.RunUntil(() => fx.Log.Contains("Live2D support initialized.")));
+            string log = fx.Log;
+            Assert.True(log.IndexOf("Live2D support initialized.") > log.IndexOf("Press ALT-F11"), "found after start");
+            Assert.DoesNotContain("Successfully patched Live2D", log);
+        }
+#endif
+
+        [Fact]
         public void APlainNamedPngWinsOverACrcNamedOne()
         {
             fx.AddReplacement("mage_" + DumpCrc(Png(4, 4, Red)) + ".png", 8, Yellow);

@@ -4403,7 +4403,7 @@ namespace Texture_Replacer
                                                 // MaterialIndex -6 marks the Live2D path in
                                                 // UpdateMaterialWithNewTexture, which then sets
                                                 // MainTexture directly.
-                                                EnqueueIfNew(new TextureInfo(cubismTexture) { CubismRendererComponent = r, MaterialIndex = -6, PropertyName = "MainTexture" });
+                                                EnqueueIfNew(new TextureInfo(cubismTexture) { CubismRendererComponent = cubismRenderer, MaterialIndex = -6, PropertyName = "MainTexture" });
                                             }
                                         }
                                     }

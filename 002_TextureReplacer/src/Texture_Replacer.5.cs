@@ -627,12 +627,12 @@ namespace Texture_Replacer
                                                 {
                                                     if (!IsTexturePendingOrProcessed(id))
                                                     {
-                                                        // The Renderer on the Cubism component's GameObject
-                                                        // is stored as the replacement target.
+                                                        // The Cubism component is stored as the replacement
+                                                        // target, so its MainTexture can be set directly.
                                                         var renderer = comp.GetComponent<Renderer>();
                                                         EnqueueIfNew(new TextureInfo(tex)
                                                         {
-                                                            CubismRendererComponent = renderer,
+                                                            CubismRendererComponent = comp,
                                                             MaterialIndex = -6, // Cubism用に新規インデックスを割り当て
                                                             PropertyName = "MainTexture"
                                                         });
