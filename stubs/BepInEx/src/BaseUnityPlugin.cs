@@ -1,7 +1,6 @@
 // Stand-in for BepInEx 5 (the Mono game form), because BepInEx itself is not available here.
 // Only the members the plug-in and its host use are kept.
 #if !IL2CPP
-using System;
 using System.IO;
 using System.Reflection;
 using BepInEx.Configuration;
@@ -18,18 +17,8 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>(false);
-            if (metadata == null)
-            {
-                throw new InvalidOperationException("Can't create an instance of " + GetType().FullName + " because it inherits from BaseUnityPlugin and the BepInPlugin attribute is missing.");
-            }
-
-            if (Paths.ConfigPath == null)
-            {
-                throw new InvalidOperationException("Can't create an instance of " + GetType().FullName + " before Chainloader.Start has set the BepInEx paths.");
-            }
-
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
         }
 
         protected ManualLogSource Logger { get; }

@@ -1,6 +1,5 @@
 // Stand-in for BepInEx (BepInEx 5 for Mono games, BepInEx 6 for IL2CPP games), because BepInEx itself is
 // not available here. Only the members the plug-in and its host use are kept.
-using System;
 using System.IO;
 
 namespace BepInEx
@@ -23,11 +22,6 @@ namespace BepInEx
         // Called by Chainloader.Start.
         internal static void SetGameRoot(string gameRootPath)
         {
-            if (string.IsNullOrWhiteSpace(gameRootPath))
-            {
-                throw new ArgumentException("The game root path must not be empty.", nameof(gameRootPath));
-            }
-
             GameRootPath = Path.GetFullPath(gameRootPath);
             BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
             PluginPath = Path.Combine(BepInExRootPath, "plugins");

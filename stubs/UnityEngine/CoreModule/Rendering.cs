@@ -84,10 +84,17 @@ namespace UnityEngine
             SetTexture(Shader.IDToProperty(nameID), value);
         }
 
+#if IL2CPP
+        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStringArray GetTexturePropertyNames()
+        {
+            return new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStringArray(textures.Keys.ToArray());
+        }
+#else
         public string[] GetTexturePropertyNames()
         {
             return textures.Keys.ToArray();
         }
+#endif
     }
 
     public sealed class MaterialPropertyBlock

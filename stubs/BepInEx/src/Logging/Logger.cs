@@ -41,18 +41,7 @@ namespace BepInEx.Logging
             lock (writeLock)
             {
                 Console.Out.WriteLine(line);
-                if (logFile != null)
-                {
-                    try
-                    {
-                        logFile.WriteLine(line);
-                        logFile.Flush();
-                    }
-                    catch (IOException)
-                    {
-                        // The line still went to standard output; a full disk must not stop the game.
-                    }
-                }
+                logFile?.WriteLine(line);
             }
         }
     }

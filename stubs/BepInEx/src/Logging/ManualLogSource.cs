@@ -18,15 +18,5 @@ namespace BepInEx.Logging
         {
             Logger.Write(level, SourceName, data);
         }
-
-        public void LogInfo(object data)
-        {
-            Log(LogLevel.Info, data);
-        }
-
-        public void LogError(object data)
-        {
-            Log(LogLevel.Error, data);
-        }
     }
 }

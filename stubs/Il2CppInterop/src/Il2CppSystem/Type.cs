@@ -5,7 +5,7 @@ using Il2CppSystem.Reflection;
 
 namespace Il2CppSystem
 {
-    /// <summary>Wrapper over a managed System.Type; two wrappers of the same type are equal.</summary>
+    /// <summary>Wrapper over a managed System.Type.</summary>
     public class Type : Object
     {
         internal Type(System.Type managedType)
@@ -14,10 +14,6 @@ namespace Il2CppSystem
         }
 
         internal System.Type ManagedType { get; }
-
-        public string FullName => ManagedType.FullName;
-
-        public string Name => ManagedType.Name;
 
         /// <summary>That of the managed type, so System.Type.GetType(AssemblyQualifiedName) maps back.</summary>
         public string AssemblyQualifiedName => ManagedType.AssemblyQualifiedName;
@@ -38,21 +34,6 @@ namespace Il2CppSystem
         {
             System.Reflection.MethodInfo method = ManagedType.GetMethod(name, ToManaged(flags));
             return method == null ? null : new MethodInfo(method);
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is Type other && other.ManagedType == ManagedType;
-        }
-
-        public override int GetHashCode()
-        {
-            return ManagedType.GetHashCode();
-        }
-
-        public override string ToString()
-        {
-            return ManagedType.ToString();
         }
 
         // The enum uses the same numeric values as System.Reflection.BindingFlags.

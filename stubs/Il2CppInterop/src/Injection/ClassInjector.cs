@@ -16,15 +16,9 @@ namespace Il2CppInterop.Runtime.Injection
             Registered.TryAdd(typeof(T), 0);
         }
 
-        public static bool IsTypeRegisteredInIl2Cpp<T>() where T : class
-        {
-            return IsTypeRegisteredInIl2Cpp(typeof(T));
-        }
-
         /// <summary>True when exactly this type was registered (base types are not implied).</summary>
         public static bool IsTypeRegisteredInIl2Cpp(System.Type type)
         {
-            System.ArgumentNullException.ThrowIfNull(type);
             return Registered.ContainsKey(type);
         }
     }

@@ -19,7 +19,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         protected Il2CppArrayBase(T[] array)
         {
-            System.ArgumentNullException.ThrowIfNull(array);
             this.array = array;
         }
 

@@ -11,10 +11,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         {
         }
 
-        public Il2CppReferenceArray(long size) : base(new T[size])
-        {
-        }
-
         public static implicit operator Il2CppReferenceArray<T>(T[] array)
         {
             return array == null ? null : new Il2CppReferenceArray<T>(array);

@@ -10,14 +10,5 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppStringArray(string[] array) : base(array)
         {
         }
-
-        public Il2CppStringArray(long size) : base(new string[size])
-        {
-        }
-
-        public static implicit operator Il2CppStringArray(string[] array)
-        {
-            return array == null ? null : new Il2CppStringArray(array);
-        }
     }
 }

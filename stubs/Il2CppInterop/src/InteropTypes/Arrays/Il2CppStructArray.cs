@@ -11,10 +11,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         {
         }
 
-        public Il2CppStructArray(long size) : base(new T[size])
-        {
-        }
-
         public static implicit operator Il2CppStructArray<T>(T[] array)
         {
             return array == null ? null : new Il2CppStructArray<T>(array);
