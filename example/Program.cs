@@ -41,7 +41,14 @@ namespace Example
                         Game.Frame(Console.Out);
                         break;
                     case "load":
-                        SceneManager.LoadScene(argument);
+                        try
+                        {
+                            SceneManager.LoadScene(argument);
+                        }
+                        catch (ArgumentException ex)
+                        {
+                            Console.Error.WriteLine(ex.Message);
+                        }
                         Game.Frame(Console.Out);
                         break;
                     case "show":

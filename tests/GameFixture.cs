@@ -60,6 +60,7 @@ namespace Texture_Replacer.Tests
             Scene("Job07", "MeshRenderer", "rock", Red);
             Scene("Job08", "MeshRenderer", "imp", Red);
             Scene("Job08", "Image", "imp", Red);
+            Scene("Job08", "CanvasRenderer", "imp", Red);
             Scene("Job09a", "MeshRenderer", "ogre", Red);
             Scene("Job09b", "MeshRenderer", "ogre", Blue);
             Scene("Job10", "CubismRenderer", "hiyori", Red);

@@ -152,11 +152,12 @@ namespace Texture_Replacer.Tests
             Assert.True(fx.Shows("MeshRenderer-imp", Red));
 
             fx.AddReplacement("imp.png", 8, Green);
-            Assert.True(fx.RunUntil(() => fx.Shows("MeshRenderer-imp", Green) && fx.Shows("Image-imp", Green)), "an added PNG is applied");
+            Assert.True(fx.RunUntil(() => fx.Shows("MeshRenderer-imp", Green) && fx.Shows("Image-imp", Green) && fx.Shows("CanvasRenderer-imp", Green)), "an added PNG is applied");
 
-            // A larger file, so the size changes and the watcher reports it.
+            // A larger file, so the size changes and the watcher reports it. The button's replacement
+            // is a texture of its own, reloaded in place; the others are loaded again.
             WritePng(Path.Combine(fx.ModImages, "imp.png"), 16, 16, Blue);
-            Assert.True(fx.RunUntil(() => fx.Shows("MeshRenderer-imp", Blue) && fx.Shows("Image-imp", Blue)), "an edited PNG is reloaded");
+            Assert.True(fx.RunUntil(() => fx.Shows("MeshRenderer-imp", Blue) && fx.Shows("Image-imp", Blue) && fx.Shows("CanvasRenderer-imp", Blue)), "an edited PNG is reloaded");
 
             int indexed = fx.Count("Total replacement files:");
             File.Move(Path.Combine(fx.ModImages, "imp.png"), Path.Combine(fx.ModImages, "imp_old.png"));

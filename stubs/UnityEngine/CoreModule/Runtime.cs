@@ -31,18 +31,11 @@ namespace UnityEngine
         {
             get { return 1280; }
         }
-
-        public static int height
-        {
-            get { return 720; }
-        }
     }
 
     public enum KeyCode
     {
         None = 0,
-        F9 = 290,
-        F10 = 291,
         F11 = 292,
         F12 = 293
     }

@@ -16,14 +16,11 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode
     {
-        Single = 0,
-        Additive = 1
+        Single = 0
     }
 
     internal sealed class SceneData
     {
-        private static int lastHandle;
-        internal readonly int handle = ++lastHandle;
         internal string name;
         internal bool isLoaded = true;
         internal readonly List<GameObject> roots = new List<GameObject>();
@@ -46,11 +43,6 @@ namespace UnityEngine.SceneManagement
         public bool isLoaded
         {
             get { return data != null && data.isLoaded; }
-        }
-
-        public int handle
-        {
-            get { return data == null ? 0 : data.handle; }
         }
 
         public GameObject[] GetRootGameObjects()

@@ -77,7 +77,6 @@ namespace UnityEngine
 
     public enum RenderTextureFormat
     {
-        ARGB32 = 0,
         Default = 7
     }
 
@@ -137,11 +136,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; internal set; }
-
-        public bool isReadable
-        {
-            get { return readable; }
-        }
 
         internal void CheckReadable()
         {
