@@ -1,6 +1,8 @@
 // The example game's main loop: commands from standard input, one a line (frames N, key F11,
-// key alt+F11, key F12, load <Scene>, show, quit); the end of input quits.
+// key alt+F11, key F12, load <Scene>, show, quit); the end of input quits. While no command is
+// waiting, the game keeps running frames, one every 16 ms, as a game's player loop does.
 using System;
+using System.Collections.Concurrent;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -19,9 +21,22 @@ namespace Example
             }
             string gameDir = System.IO.Path.GetFullPath(args[0]);
             Game.Start(gameDir);
-            string line;
-            while ((line = Console.ReadLine()) != null)
+            // A reader thread hands the lines over; frames, the plug-in and the output stay on this thread.
+            BlockingCollection<string> lines = new BlockingCollection<string>();
+            new Thread(() =>
             {
+                string read;
+                while ((read = Console.ReadLine()) != null) lines.Add(read);
+                lines.CompleteAdding();
+            }) { IsBackground = true }.Start();
+            string line;
+            while (!lines.IsCompleted)
+            {
+                if (!lines.TryTake(out line, 16))
+                {
+                    Game.Frame(Console.Out);
+                    continue;
+                }
                 string[] words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0) continue;
                 string argument = words.Length > 1 ? words[1].Trim() : "";
