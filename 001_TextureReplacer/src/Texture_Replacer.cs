@@ -328,7 +328,7 @@ namespace Texture_Replacer
 
                     // The name passes through toValidFilename so it can match a file name key. A
                     // null candidate stays null here, and the check below ignores it.
-                    candidateName = Texture_Replacer.toValidFilename(candidateName);
+                    candidateName = candidateName == null ? null : Texture_Replacer.toValidFilename(candidateName);
                     if (!string.IsNullOrEmpty(candidateName))
                     {
                         this._originalTextureName = candidateName;
@@ -467,10 +467,13 @@ namespace Texture_Replacer
                 // Only file name and size changes are watched. An edit that leaves the byte count
                 // unchanged may raise no Changed event.
                 watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size;
-                watcher.Changed += Watcher_Changed;
-                watcher.Created += Watcher_Changed;
-                watcher.Deleted += Watcher_Changed;
-                watcher.Renamed += Watcher_Changed;
+                // The watcher raises its events on a pool thread, so Watcher_Changed is queued
+                // to run on the main thread, where the tables and Unity objects are used.
+                FileSystemEventHandler onMainThread = (sender, e) => { lock (mainThreadActions) { mainThreadActions.Enqueue(() => Watcher_Changed(sender, e)); } };
+                watcher.Changed += onMainThread;
+                watcher.Created += onMainThread;
+                watcher.Deleted += onMainThread;
+                watcher.Renamed += (sender, e) => onMainThread(sender, e);
                 watcher.Filter = "*.png";
                 watcher.IncludeSubdirectories = true;
                 watcher.EnableRaisingEvents = true;
@@ -482,8 +485,7 @@ namespace Texture_Replacer
         }
 
         /// <summary>
-        /// FileSystemWatcher raises events on a pool thread. Texture pixels are therefore changed
-        /// only through mainThreadActions, while the dictionaries here are read from this thread.
+        /// Runs on the main thread: the watcher's events are queued through mainThreadActions.
         /// </summary>
         private static void Watcher_Changed(object sender, FileSystemEventArgs e)
         {
@@ -665,13 +667,16 @@ namespace Texture_Replacer
                     sceneLoadedEvent = sceneManagerType.GetEvent("sceneLoaded", BindingFlags.Public | BindingFlags.Static);
                     if (sceneLoadedEvent != null)
                     {
-                        MethodInfo handler = typeof(Texture_Replacer).GetMethod("OnSceneLoaded", BindingFlags.NonPublic | BindingFlags.Static);
-                        // The handler takes object parameters so the delegate can bind to the
-                        // event's generic type without referring to the Scene type at compile
-                        // time.
+                        // The handler is generic, made with the event's own argument types, so
+                        // the delegate binds to them without referring to the Scene type at
+                        // compile time.
+                        MethodInfo handler = typeof(Texture_Replacer).GetMethod("OnSceneLoaded", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(sceneLoadedEvent.EventHandlerType.GetGenericArguments());
                         onSceneLoadedAction = Delegate.CreateDelegate(sceneLoadedEvent.EventHandlerType, handler);
                         sceneLoadedEvent.AddEventHandler(null, onSceneLoadedAction);
                         bUseSceneLoadedEvent = true;
+                        // The scene already loaded raised its event before this subscription, so
+                        // it is scanned as a new scene here.
+                        PrepareForNewSceneScan();
                         loader.log(LogLevel.Info, "Successfully subscribed to SceneManager.sceneLoaded event via reflection.");
                     }
                 }
@@ -818,7 +823,7 @@ namespace Texture_Replacer
         /// Scene load restarts scanning with cache cleanup. Textures not seen in the new scene are
         /// dropped from the maps once the scan passes finish.
         /// </summary>
-        private static void OnSceneLoaded(object scene, object mode)
+        private static void OnSceneLoaded<TScene, TMode>(TScene scene, TMode mode)
         {
             try
             {
@@ -1100,7 +1105,11 @@ namespace Texture_Replacer
             int patchCount = 0;
             try
             {
-                Type animationType = Type.GetType("UnityEngine.Animation, UnityEngine.CoreModule");
+                Type animationType = Type.GetType("UnityEngine.Animation, UnityEngine.AnimationModule");
+                if (animationType == null)
+                {
+                    animationType = Type.GetType("UnityEngine.Animation, UnityEngine.CoreModule");
+                }
                 if (animationType == null)
                 {
                     animationType = Type.GetType("UnityEngine.Animation, UnityEngine");
@@ -1141,7 +1150,11 @@ namespace Texture_Replacer
 
             try
             {
-                Type animatorType = Type.GetType("UnityEngine.Animator, UnityEngine.CoreModule");
+                Type animatorType = Type.GetType("UnityEngine.Animator, UnityEngine.AnimationModule");
+                if (animatorType == null)
+                {
+                    animatorType = Type.GetType("UnityEngine.Animator, UnityEngine.CoreModule");
+                }
                 if (animatorType == null)
                 {
                     animatorType = Type.GetType("UnityEngine.Animator, UnityEngine");
@@ -1949,9 +1962,6 @@ namespace Texture_Replacer
                         checkedName = value.name;
                     }
                     texInfo.OriginalTextureName = checkedName;
-                    // The second assignment replaces the one before it, so the final name is the
-                    // texture's name after filtering, which may be empty.
-                    texInfo.OriginalTextureName = CheckCandidateTextureName(texture.name);
 
                     EnqueuePendingProcessingQueue(texInfo);
                     if (Texture_Replacer.bOnDumping)
@@ -2129,8 +2139,6 @@ namespace Texture_Replacer
                     checkedName = value.name;
                 }
                 texInfo.OriginalTextureName = checkedName;
-                // As in the Image postfix, this second assignment is the one that remains.
-                texInfo.OriginalTextureName = CheckCandidateTextureName(texture.name);
                 if (EnqueuePendingProcessingQueue(texInfo))
                 {
                     if (Texture_Replacer.bOnDumping)
@@ -2553,6 +2561,7 @@ namespace Texture_Replacer
             isInsideGetReadable = true;
 
             RenderTexture rt = null;
+            Texture2D readableTexture = null;
             // The global sRGB write state, the texture format and the active RenderTexture are
             // saved first so the finally block can restore exactly what the game had.
             bool _sRGBWrite = GL.sRGBWrite;
@@ -2581,21 +2590,23 @@ namespace Texture_Replacer
                 RenderTexture.active = rt;
 
                 // Create a new Texture2D to hold the data from GPU
-                Texture2D readableTexture = CreateTexture2D(width, height);
+                readableTexture = CreateTexture2D(width, height);
 
                 readableTexture.ReadPixels(new Rect(0, 0, width, height), 0, 0);
                 readableTexture.Apply();
 
                 byte[] bytes = EncodeToPNGEx(readableTexture);
 
-                // The temporary readback texture is destroyed at once, because only the encoded
-                // bytes are needed.
-                UnityEngine.Object.DestroyImmediate(readableTexture);
-
                 return bytes;
             }
             finally
             {
+                // The temporary readback texture is destroyed at once, also when the read or the
+                // encode throws, because only the encoded bytes are needed.
+                if (readableTexture != null)
+                {
+                    UnityEngine.Object.DestroyImmediate(readableTexture);
+                }
                 // Restoring the previously active target matters because the game may be in the
                 // middle of rendering to it.
                 RenderTexture.active = previousActive;
@@ -2727,11 +2738,12 @@ namespace Texture_Replacer
             // Pixels are read on the calling thread because they use the GPU. Only the CRC over
             // the bytes runs in the background.
             byte[] texels = GetReadableTextureData(source);
+            string sourceName = source.name;
             backgroundActions.Enqueue(() =>
             {
                 if (texels == null || texels.Length == 0)
                 {
-                    loader.log(LogLevel.Info, "MakeCrc32_async: Failed to get texture data for " + source.name);
+                    loader.log(LogLevel.Info, "MakeCrc32_async: Failed to get texture data for " + sourceName);
                     lock (mainThreadActions)
                     {
                         mainThreadActions.Enqueue(() =>
@@ -3003,6 +3015,10 @@ namespace Texture_Replacer
                         // recorded even on paths where IDs alone would not show a change.
                         UpdateMaterialWithNewTexture(texInfo, newTexture, true);
                     }
+                    else
+                    {
+                        UnityEngine.Object.Destroy(newTexture);
+                    }
                 }
             }
             catch (Exception e)
@@ -3262,7 +3278,16 @@ namespace Texture_Replacer
                             isInsideCanvasRendererTextureReplacement = true;
                             setTextureMethod.Invoke(canvasRendererComponent, new object[] { newTex });
                         }
-                        catch { /* Ignore failed methods */ }
+                        catch (Exception ex)
+                        {
+                            // Not recorded as replaced, so a later scan tries again.
+                            loader.log(LogLevel.Info, $"Failed to set texture on {canvasRendererComponent.name} CanvasRenderer component: {ex.Message}");
+                            if (newCreated)
+                            {
+                                UnityEngine.Object.Destroy(newTex);
+                            }
+                            return;
+                        }
                         finally
                         {
                             isInsideCanvasRendererTextureReplacement = false;
@@ -4728,6 +4753,18 @@ namespace Texture_Replacer
             List<int> keysToRemove = originalToNewTextureMap.Keys.Where(k => !keepIDs.Contains(k)).ToList();
             foreach (int k in keysToRemove)
             {
+                // A created replacement goes with its entry, as on ALT-F11; an original loaded in
+                // place is kept.
+                Texture newTexture = originalToNewTextureMap[k];
+                if (newTexture != null && k != newTexture.GetInstanceID())
+                {
+                    UnityEngine.Object.DestroyImmediate(newTexture);
+                }
+                if (original_to_new_id_map.TryGetValue(k, out int newId))
+                {
+                    new_texture_ids.Remove(newId);
+                    original_to_new_id_map.Remove(k);
+                }
                 originalToNewTextureMap.Remove(k);
             }
 
@@ -4817,8 +4854,7 @@ namespace Texture_Replacer
         }
 
         /// <summary>
-        /// Like the overload above, but it also records a Spine component and does not mark the ID
-        /// as seen for cleanup. Callers that need the mark set it themselves.
+        /// Like the overload above, but it also records a Spine component.
         /// </summary>
         private static void ProcessScannedTexture(Texture tex, Renderer renderer, int materialIndex, string propertyName, Component skeletonGraphicComponent = null)
         {
@@ -4828,6 +4864,12 @@ namespace Texture_Replacer
             }
 
             int instanceId = tex.GetInstanceID();
+
+            // Mark as seen for GC
+            if (isPerformingGC)
+            {
+                lock (queueLock) { gc_seen_ids.Add(instanceId); }
+            }
 
             bool isCandidate = bOnDumping || IsReplacementCandidate(tex);
             if (isCandidate)
