@@ -92,17 +92,30 @@ namespace Texture_Replacer.Tests
         {
             fx.Load("Job05");
             fx.Frames(3);
+            string dumpDir = Path.Combine(fx.GameDir, "BepInEx", "plugins", "ModImagesDump", "Job05");
+            string hood = Path.Combine(dumpDir, "hood_" + DumpCrc(Png(4, 4, Blue)) + ".png");
+            string cape = Path.Combine(dumpDir, "cape_" + DumpCrc(Png(4, 4, Yellow)) + ".png");
+            string[] dumpedFirst = null;
+            bool atlasSpritesDumped = false;
             string toasts = ToastsAfter(() =>
             {
                 fx.Key(KeyCode.F11, alt: true);
-                Assert.True(fx.RunUntil(() => fx.Toasts.Contains("Scene dumping completed. count: 1")));
+                fx.RunUntil(() => fx.Toasts.Contains("Scene dumping completed. count: 1"));
+                dumpedFirst = Directory.Exists(dumpDir) ? Directory.GetFiles(dumpDir) : new string[0];
+
+                // A sprite set on an atlas page while dumping goes under the sprite's own name.
+                Game.AddObject("SpriteRenderer", "hood", Game.LoadTexture("HoodAtlas", Png(4, 4, Blue)));
+                Game.AddObject("Image", "cape", Game.LoadTexture("CapeAtlas", Png(4, 4, Yellow)));
+                atlasSpritesDumped = fx.RunUntil(() => File.Exists(hood) && File.Exists(cape));
                 fx.Key(KeyCode.F11, alt: true);
             });
+            Assert.Contains("Scene dumping completed. count: 1", toasts);
             Assert.Contains("Dumping mode ON", toasts);
             Assert.Contains("Dumping mode OFF", toasts);
+            Assert.True(atlasSpritesDumped, "atlas sprites are dumped under their names");
 
             // RenderTexture_1, UIAtlas, MainFont and CurveTexture are not dumped.
-            string dumped = Assert.Single(Directory.GetFiles(Path.Combine(fx.GameDir, "BepInEx", "plugins", "ModImagesDump", "Job05")));
+            string dumped = Assert.Single(dumpedFirst);
             Assert.Equal("goblin_" + Crc32(File.ReadAllBytes(dumped)).ToString("x8") + ".png", Path.GetFileName(dumped));
             Assert.Equal("goblin_" + DumpCrc(Png(4, 4, Red)) + ".png", Path.GetFileName(dumped));
         }
@@ -174,6 +187,12 @@ namespace Texture_Replacer.Tests
             fx.Load("Job09b");
             Assert.True(fx.RunUntil(() => fx.Shows("MeshRenderer-ogre", Green)));
             Assert.True(fx.RunUntil(() => fx.Count("GC Complete") > collected));
+
+            // The same scene loaded again is a new scene too.
+            collected = fx.Count("GC Complete");
+            fx.Load("Job09b");
+            Assert.True(fx.RunUntil(() => fx.Count("GC Complete") > collected), "the reloaded scene is scanned");
+            Assert.True(fx.RunUntil(() => fx.Shows("MeshRenderer-ogre", Green)));
         }
 
         [Fact]

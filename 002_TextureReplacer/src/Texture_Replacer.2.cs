@@ -28,10 +28,11 @@ namespace Texture_Replacer
             // Standard Animation Patches
             try
             {
-                // The type is looked up by assembly-qualified name in the split CoreModule layout
-                // first, then in the single UnityEngine assembly. A null result in both means
-                // nothing is patched.
-                Type animationType = Type.GetType("UnityEngine.Animation, UnityEngine.CoreModule");
+                // The type is looked up by assembly-qualified name in the split AnimationModule
+                // and CoreModule layouts first, then in the single UnityEngine assembly. A null
+                // result in all of them means nothing is patched.
+                Type animationType = Type.GetType("UnityEngine.Animation, UnityEngine.AnimationModule");
+                if (animationType == null) animationType = Type.GetType("UnityEngine.Animation, UnityEngine.CoreModule");
                 if (animationType == null) animationType = Type.GetType("UnityEngine.Animation, UnityEngine");
 
                 if (animationType == null)
@@ -84,7 +85,8 @@ namespace Texture_Replacer
             // Animator Patches
             try
             {
-                Type animatorType = Type.GetType("UnityEngine.Animator, UnityEngine.CoreModule");
+                Type animatorType = Type.GetType("UnityEngine.Animator, UnityEngine.AnimationModule");
+                if (animatorType == null) animatorType = Type.GetType("UnityEngine.Animator, UnityEngine.CoreModule");
                 if (animatorType == null) animatorType = Type.GetType("UnityEngine.Animator, UnityEngine");
 
                 if (animatorType == null)
@@ -537,6 +539,7 @@ namespace Texture_Replacer
             // guard flag) is put back in the finally block, including when the blit, read or
             // encode throws.
             RenderTexture tempRT = null;
+            Texture2D readableTex = null;
             bool previousRTSRGBWrite = GL.sRGBWrite;
 
             // A render-texture source keeps its own color format for the copy; every other source
@@ -584,20 +587,20 @@ namespace Texture_Replacer
                 // made active before the read.
                 RenderTexture.active = tempRT;
 
-                var readableTex = CreateTexture2D(width, height);
+                readableTex = CreateTexture2D(width, height);
 
                 readableTex.ReadPixels(new Rect(0, 0, width, height), 0, 0);
                 readableTex.Apply();
 
                 var encoded = EncodeToPNGEx(readableTex);
-                // The CPU copy is destroyed right after encoding, so it does not stay in memory
-                // for every texture processed.
-                UnityEngine.Object.DestroyImmediate(readableTex);
 
                 return encoded;
             }
             finally
             {
+                // The CPU copy is destroyed right after encoding, also when the read or the encode
+                // throws, so it does not stay in memory for every texture processed.
+                if (readableTex != null) UnityEngine.Object.DestroyImmediate(readableTex);
                 RenderTexture.active = previous;
                 if (tempRT != null)
                     RenderTexture.ReleaseTemporary(tempRT);
@@ -710,12 +713,13 @@ namespace Texture_Replacer
             // The GPU readback runs here on the calling thread, because the graphics calls are
             // made from it; only the checksum math is queued to the background.
             byte[] texels = GetReadableTextureData(source); // We could pass desired w/h here if we wanted
+            string sourceName = source.name;
 
             backgroundActions.Enqueue(() =>
             {
                 if (texels == null || texels.Length == 0)
                 {
-                    loader.log(LogLevel.Info, "MakeCrc32_async: Failed to get texture data for " + source.name);
+                    loader.log(LogLevel.Info, "MakeCrc32_async: Failed to get texture data for " + sourceName);
                     // A failed readback still calls the callback, with "00000000", but that value
                     // is not cached, so a later request tries the readback again.
                     lock (mainThreadActions) { mainThreadActions.Enqueue(() => onCheckSumReady("00000000")); }

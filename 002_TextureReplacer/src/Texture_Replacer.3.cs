@@ -143,6 +143,7 @@ namespace Texture_Replacer
                         // Swapping the Texture on the Material / Renderer API
                         UpdateMaterialWithNewTexture(texInfo, newTex, true);
                     }
+                    else UnityEngine.Object.Destroy(newTex);
                 }
             }
             catch (Exception e)
@@ -403,7 +404,13 @@ namespace Texture_Replacer
                                 isInsideCanvasRendererTextureReplacement = true;
                                 setTextureMethod.Invoke(crComp, new object[] { newTex });
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                // Not recorded as replaced, so a later scan tries again.
+                                loader.log(LogLevel.Info, $"Failed to set texture on {crComp.name} CanvasRenderer component: {ex.Message}");
+                                if (newCreated) UnityEngine.Object.Destroy(newTex);
+                                return;
+                            }
                             finally { isInsideCanvasRendererTextureReplacement = false; }
                             loader.log(LogLevel.Info, $"Replaced texture on {crComp.name} CanvasRenderer component.");
                         }
@@ -523,9 +530,9 @@ namespace Texture_Replacer
                                     // are changed.
                                     for (int j = 0; j < materialsArray.Length; j++)
                                     {
-                                        Material mat = materialsArray.GetValue(j).TryCast<Material>();
+                                        Material mat = materialsArray.GetValue(j)?.TryCast<Material>();
 
-                                        loader.log(LogLevel.Info, $"     mat " + mat.name);
+                                        loader.log(LogLevel.Info, $"     mat " + mat?.name);
                                         if (mat != null && mat.mainTexture != null)
                                         {
                                             if (mat != null && mat.mainTexture != null && mat != null && mat.mainTexture == originalTexture)
@@ -742,10 +749,11 @@ namespace Texture_Replacer
                 else
                 {
                     // Fallback to Texture2D.LoadImage
-                    var method = typeof(Texture2D).GetMethod("LoadImage", new Type[] { typeof(byte[]) });
+                    // As above, the interop method takes an IL2CPP byte array.
+                    var method = typeof(Texture2D).GetMethod("LoadImage", new Type[] { typeof(Il2CppStructArray<byte>) });
                     if (method != null)
                     {
-                        object ret = method.Invoke(tex, new object[] { fileData });
+                        object ret = method.Invoke(tex, new object[] { new Il2CppStructArray<byte>(fileData) });
                         if (ret is bool success)
                         {
                             loader.log(LogLevel.Info, $"Texture2D.LoadImage for '{tex.name}' returned: {success}");

@@ -38,7 +38,9 @@ namespace Texture_Replacer
                     if (controller != null)
                     {
                         // LateUpdateを直接呼び出し
-                        MethodInfo controllerLateUpdate = controller.GetType().GetMethod("LateUpdate", BindingFlags.NonPublic | BindingFlags.Instance);
+                        // The controller comes back as a base Component wrapper, so the method is
+                        // looked up on the controller's Il2Cpp type.
+                        var controllerLateUpdate = il2cppType.GetMethod("LateUpdate", Il2CppSystem.Reflection.BindingFlags.NonPublic | Il2CppSystem.Reflection.BindingFlags.Instance);
                         if (controllerLateUpdate != null)
                         {
                             controllerLateUpdate.Invoke(controller, null);

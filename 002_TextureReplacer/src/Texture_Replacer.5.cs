@@ -724,9 +724,9 @@ namespace Texture_Replacer
                                                                                 
                                                                                 for (int m = 0; m < Materials.Length; m++)
                                                                                 {
-                                                                                    var mat = Materials.GetValue(m).TryCast<UnityEngine.Material>();
+                                                                                    var mat = Materials.GetValue(m)?.TryCast<UnityEngine.Material>();
 
-                                                                                    loader.log(BepInEx.Logging.LogLevel.Info, $"     mat {mat.name}");
+                                                                                    loader.log(BepInEx.Logging.LogLevel.Info, $"     mat {mat?.name}");
 
                                                                                     if (mat != null && mat.mainTexture != null)
                                                                                     {
@@ -883,10 +883,12 @@ namespace Texture_Replacer
                                                 if (comp == null) continue;
 
                                                 // 1. Get cachedRenderer (MeshRenderer)
-                                                // Use reflection on the runtime type wrapper
-                                                var containerType = ((object)comp).GetType();
+                                                // GetComponents hands back base Component wrappers, so the
+                                                // component is cast to its own type before reflection reads it.
+                                                var typedComp = typeof(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase).GetMethod("Cast").MakeGenericMethod(animaSpriteMeshInstanceType).Invoke(comp, null);
+                                                var containerType = typedComp.GetType();
                                                 var cachedRendererProp = containerType.GetProperty("cachedRenderer", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                                                var cachedRendererVal = cachedRendererProp.GetValue(comp, null);
+                                                var cachedRendererVal = cachedRendererProp.GetValue(typedComp, null);
                                                 
                                                 if (cachedRendererVal != null)
                                                 {
@@ -896,7 +898,7 @@ namespace Texture_Replacer
                                                     var spriteMeshProp = animaSpriteMeshInstanceType.GetProperty("spriteMesh", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                                                     if (spriteMeshProp != null)
                                                     {
-                                                        var spriteMeshVal = spriteMeshProp.GetValue(comp, null);
+                                                        var spriteMeshVal = spriteMeshProp.GetValue(typedComp, null);
                                                         if (spriteMeshVal != null)
                                                         {
                                                             // 3. Get sprite property from SpriteMeshData

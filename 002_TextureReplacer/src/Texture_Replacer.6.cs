@@ -318,6 +318,10 @@ namespace Texture_Replacer
             var keysToRemove = originalToNewTextureMap.Keys.Where(k => !keepIDs.Contains(k)).ToList();
             foreach (var k in keysToRemove)
             {
+                // A created replacement goes with its entry; an original loaded in place is kept.
+                var newTexture = originalToNewTextureMap[k];
+                if (newTexture != null && k != newTexture.GetInstanceID()) UnityEngine.Object.DestroyImmediate(newTexture);
+                if (original_to_new_id_map.TryGetValue(k, out int newId)) { new_texture_ids.Remove(newId); original_to_new_id_map.Remove(k); }
                 originalToNewTextureMap.Remove(k);
             }
 
@@ -530,13 +534,22 @@ namespace Texture_Replacer
 
         /// <summary>
         /// Overload with the skeleton component. Unlike the overload above, this one takes the ID
-        /// from GetInstanceID directly and does not record it for GC.
+        /// from GetInstanceID directly.
         /// </summary>
         private static void ProcessScannedTexture(Texture tex, Renderer renderer, int materialIndex, string propertyName, Component skeletonGraphicComponent = null)
         {
             if (tex == null) return;
 
             int instanceID = tex.GetInstanceID();
+
+            // Recorded as seen for GC, as in the overload above.
+            if (isPerformingGC)
+            {
+                lock (queueLock)
+                {
+                    gc_seen_ids.Add(instanceID);
+                }
+            }
 
             if (new_texture_ids.Contains(instanceID))
             {

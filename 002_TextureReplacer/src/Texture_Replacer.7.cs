@@ -148,8 +148,8 @@ namespace Texture_Replacer
                     }
 
                     // The name is made filename-safe before the empty check. A name that comes out
-                    // empty leaves the field unset, so the next setter call tries again.
-                    spriteName = toValidFilename(spriteName);
+                    // empty or null leaves the field unset, so the next setter call tries again.
+                    spriteName = spriteName == null ? null : toValidFilename(spriteName);
 
                     if (!string.IsNullOrEmpty(spriteName))
                     {
@@ -755,7 +755,6 @@ namespace Texture_Replacer
                     if (string.IsNullOrEmpty(name))
                         name = value.name;
                     uiSprite.OriginalTextureName = name;
-                    uiSprite.OriginalTextureName = CheckCandidateTextureName(__Result.name);
                     EnqueuePendingProcessingQueue(uiSprite);
 
                     if (bOnDumping)
@@ -934,7 +933,6 @@ namespace Texture_Replacer
                 if (string.IsNullOrEmpty(name))
                     name = value.name;
                 textureInfo.OriginalTextureName = name;
-                textureInfo.OriginalTextureName = CheckCandidateTextureName(texture.name);
 
                 if (EnqueuePendingProcessingQueue(textureInfo))
                 {

@@ -128,11 +128,14 @@ public partial class Texture_Replacer : MonoBehaviour
 			// Only name and size changes raise events; a rewrite that keeps the same byte count
 			// raises no Changed event.
 			watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size;
-			// All four event kinds share one handler, which tells them apart by ChangeType.
-			watcher.Changed += Watcher_Changed;
-			watcher.Created += Watcher_Changed;
-			watcher.Deleted += Watcher_Changed;
-			watcher.Renamed += Watcher_Changed;
+			// All four event kinds share one handler, which tells them apart by ChangeType. The
+			// watcher raises them on a pool thread, so the handler is queued to run on the main
+			// thread, where the tables and engine objects are used.
+			FileSystemEventHandler onMainThread = (sender, e) => { lock (mainThreadActions) { mainThreadActions.Enqueue(() => Watcher_Changed(sender, e)); } };
+			watcher.Changed += onMainThread;
+			watcher.Created += onMainThread;
+			watcher.Deleted += onMainThread;
+			watcher.Renamed += (sender, e) => onMainThread(sender, e);
 
 			//Watch for PNG only
 			watcher.Filter = "*.png";
@@ -224,13 +227,16 @@ public partial class Texture_Replacer : MonoBehaviour
 						{
 							try
 							{
-								Texture currentOverride = skeletonGraphicGetOverrideTexture.Invoke(go, null) as Texture;
+								// FindObjectsOfType hands back base wrappers; each is cast to the
+								// SkeletonGraphic type so the reflected accessors accept it.
+								object graphic = typeof(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase).GetMethod("Cast").MakeGenericMethod(skeletonGraphicType).Invoke(go, null);
+								Texture currentOverride = skeletonGraphicGetOverrideTexture.Invoke(graphic, null) as Texture;
 								// Only overrides still pointing at the dropped texture are
 								// cleared; overrides set to other textures are left alone.
 								if (currentOverride != null && currentOverride == oldTexture)
 								{
 									// Set to null to allow re-patching
-									skeletonGraphicSetOverrideTexture.Invoke(go, new object[] { null });
+									skeletonGraphicSetOverrideTexture.Invoke(graphic, new object[] { null });
 									loader.log(LogLevel.Info, "  Reset OverrideTexture on " + go.name + " to null.");
 								}
 							}
@@ -368,7 +374,7 @@ public partial class Texture_Replacer : MonoBehaviour
 		UnityEngine.Object.DontDestroyOnLoad(ddolAnchor);
 		ddolAnchor.hideFlags = HideFlags.HideAndDontSave;
 	}
-    private static void OnSceneLoaded(object scene, object mode)
+    private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
         try
         {
