@@ -48,9 +48,9 @@ namespace Texture_Replacer
                         {
                             // The id ignores the instance, so one texture shared by many sprites
                             // is queued only once.
-                            int assetNameNoInstID = GetTextureId(tex);
+                            int textureId = GetTextureId(tex);
 
-                            if (!IsTexturePendingOrProcessed(assetNameNoInstID))
+                            if (!IsTexturePendingOrProcessed(textureId))
                             {
                                 // Sprites draw a single texture, hence material slot 0 and the
                                 // main texture property.
@@ -92,8 +92,8 @@ namespace Texture_Replacer
                         Texture2D tex = tp.GetValue(instance, null) as Texture2D;
                         if (tex != null)
                         {
-                            int assetNameNoInstID = GetTextureId(tex);
-                            if (!IsTexturePendingOrProcessed(assetNameNoInstID))
+                            int textureId = GetTextureId(tex);
+                            if (!IsTexturePendingOrProcessed(textureId))
                             {
                                 EnqueuePendingProcessingQueue(new TextureInfo(tex) { Renderer = r, Anima2DComponent = __instance as Component, MaterialIndex = 0, PropertyName = "_MainTex" });
                             }

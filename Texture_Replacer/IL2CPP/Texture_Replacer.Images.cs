@@ -41,9 +41,7 @@ namespace Texture_Replacer
                     return 0;
                 }
 
-                // The variable is named prefix but holds the Postfix method and is applied as a
-                // postfix.
-                var prefix = AccessTools.Method(
+                var animationPostfix = AccessTools.Method(
                     typeof(Animation_Play_Patches),
                     nameof(Animation_Play_Patches.Postfix),
                     null,
@@ -54,7 +52,7 @@ namespace Texture_Replacer
                 var playMethod = AccessTools.Method(animationType, "Play", new Type[] { typeof(string) });
                 if (playMethod != null)
                 {
-                    harmony.Patch(playMethod, postfix: new HarmonyMethod(prefix));
+                    harmony.Patch(playMethod, postfix: new HarmonyMethod(animationPostfix));
                     patchedCount++;
                     loader.log(LogLevel.Info, "Successfully patched: UnityEngine.Animation.Play");
                 }
@@ -63,7 +61,7 @@ namespace Texture_Replacer
                 var crossFadeMethod = AccessTools.Method(animationType, "CrossFade", new Type[] { typeof(string) });
                 if (crossFadeMethod != null)
                 {
-                    harmony.Patch(crossFadeMethod, postfix: new HarmonyMethod(prefix));
+                    harmony.Patch(crossFadeMethod, postfix: new HarmonyMethod(animationPostfix));
                     patchedCount++;
                     loader.log(LogLevel.Info, "Successfully patched: UnityEngine.Animation.CrossFade");
                 }
@@ -72,7 +70,7 @@ namespace Texture_Replacer
                 var playQueuedMethod = AccessTools.Method(animationType, "PlayQueued", new Type[] { typeof(string) });
                 if (playQueuedMethod != null)
                 {
-                    harmony.Patch(playQueuedMethod, postfix: new HarmonyMethod(prefix));
+                    harmony.Patch(playQueuedMethod, postfix: new HarmonyMethod(animationPostfix));
                     patchedCount++;
                     loader.log(LogLevel.Info, "Successfully patched: UnityEngine.Animation.PlayQueued");
                 }
@@ -540,7 +538,7 @@ namespace Texture_Replacer
             // encode throws.
             RenderTexture tempRT = null;
             Texture2D readableTex = null;
-            bool previousRTSRGBWrite = GL.sRGBWrite;
+            bool previousSRGBWrite = GL.sRGBWrite;
 
             // A render-texture source keeps its own color format for the copy; every other source
             // uses the platform default.
@@ -604,7 +602,7 @@ namespace Texture_Replacer
                 RenderTexture.active = previous;
                 if (tempRT != null)
                     RenderTexture.ReleaseTemporary(tempRT);
-                GL.sRGBWrite = previousRTSRGBWrite;
+                GL.sRGBWrite = previousSRGBWrite;
                 isInsideGetReadable = false;
             }
         }

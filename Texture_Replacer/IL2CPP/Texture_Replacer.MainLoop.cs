@@ -231,7 +231,7 @@ namespace Texture_Replacer
                             bIsScanning = true;
                         
                         // UseSceneLoadedEventがfalseの場合はシーン変更検知（保険）
-                        if (!bUseSceneLoadedEvent && OldSceneId != SceneName)
+                        if (!bUseSceneLoadedEvent && OldSceneName != SceneName)
                         {
                             PrepareForNewSceneScan();
                         }

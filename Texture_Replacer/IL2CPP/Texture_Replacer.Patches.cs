@@ -113,52 +113,52 @@ namespace Texture_Replacer
             {
                 if (string.IsNullOrEmpty(_originalTextureName))
                 {
-                    String spriteName = null;
+                    String candidateName = null;
                     if (_renderer != null && !string.IsNullOrEmpty(_renderer.name))
                     {
-                        spriteName = _renderer.name;
+                        candidateName = _renderer.name;
                     }
                     else if (_renderer is SpriteRenderer spriteRenderer && !string.IsNullOrEmpty(spriteRenderer.name))
                     {
-                        spriteName = spriteRenderer.name;
+                        candidateName = spriteRenderer.name;
                     }
                     else if (CubismRendererComponent != null && !string.IsNullOrEmpty(CubismRendererComponent.name))
                     {
-                        spriteName = CubismRendererComponent.name;
+                        candidateName = CubismRendererComponent.name;
                     }
                     else if (Anima2DComponent != null && !string.IsNullOrEmpty(Anima2DComponent.name))
                     {
-                        spriteName = Anima2DComponent.name;
+                        candidateName = Anima2DComponent.name;
                     }
                     else if (RawImageComponent != null && !string.IsNullOrEmpty(RawImageComponent.name))
                     {
-                        spriteName = RawImageComponent.name;
+                        candidateName = RawImageComponent.name;
                     }
                     else if (ImageComponent != null && !string.IsNullOrEmpty(ImageComponent.name))
                     {
-                        spriteName = ImageComponent.name;
+                        candidateName = ImageComponent.name;
                     }
                     else if (CanvasRendererComponent != null && !string.IsNullOrEmpty(CanvasRendererComponent.name))
                     {
-                        spriteName = CanvasRendererComponent.name;
+                        candidateName = CanvasRendererComponent.name;
                     }
                     else if (SkeletonGraphicComponent != null && !string.IsNullOrEmpty(SkeletonGraphicComponent.name))
                     {
-                        spriteName = SkeletonGraphicComponent.name;
+                        candidateName = SkeletonGraphicComponent.name;
                     }
 
                     // The name is made filename-safe before the empty check. A name that comes out
                     // empty or null leaves the field unset, so the next setter call tries again.
-                    spriteName = spriteName == null ? null : toValidFilename(spriteName);
+                    candidateName = candidateName == null ? null : toValidFilename(candidateName);
 
-                    if (!string.IsNullOrEmpty(spriteName))
+                    if (!string.IsNullOrEmpty(candidateName))
                     {
-                        _originalTextureName = spriteName;
+                        _originalTextureName = candidateName;
                         // Gives a nameless texture the component's name as well, so later log
                         // lines and file names agree with this record.
                         if (string.IsNullOrEmpty(OriginalTexture.name))
                         {
-                            OriginalTexture.name = spriteName;
+                            OriginalTexture.name = candidateName;
                         }
                     }
                 }
@@ -718,8 +718,8 @@ namespace Texture_Replacer
                 if (__result == null)
                     return;
 
-                Texture __Result = __result.texture;
-                if (__Result == null)
+                Texture texture = __result.texture;
+                if (texture == null)
                     return;
 
                 request_sceneScan();
@@ -737,30 +737,30 @@ namespace Texture_Replacer
                 if (comp == null)
                     return;
 
-                Texture __Result = value.texture;
-                if (__Result == null)
+                Texture texture = value.texture;
+                if (texture == null)
                     return;
 
-                int origid = GetTextureId(__Result);
+                int origid = GetTextureId(texture);
                 if (!IsTexturePendingOrProcessed(origid))
                 {
-                    var uiSprite = new TextureInfo(__Result)
+                    var texInfo = new TextureInfo(texture)
                     {
                         ImageComponent = comp,
                         MaterialIndex = -1
                     };
                     // Prefers a checked texture name and falls back to the sprite's own name when
                     // that check gives nothing.
-                    string name = CheckCandidateTextureName(__Result.name);
+                    string name = CheckCandidateTextureName(texture.name);
                     if (string.IsNullOrEmpty(name))
                         name = value.name;
-                    uiSprite.OriginalTextureName = name;
-                    EnqueuePendingProcessingQueue(uiSprite);
+                    texInfo.OriginalTextureName = name;
+                    EnqueuePendingProcessingQueue(texInfo);
 
                     if (bOnDumping)
-                        loader.log(LogLevel.Info, $"Image sprite set and queued for dumping: {__Result.name} on {comp.name} {uiSprite.OriginalTextureInstanceID}");
+                        loader.log(LogLevel.Info, $"Image sprite set and queued for dumping: {texture.name} on {comp.name} {texInfo.OriginalTextureInstanceID}");
                     else
-                        loader.log(LogLevel.Info, $"Image sprite set and queued for replacement: {__Result.name} on {comp.name} {uiSprite.OriginalTextureInstanceID}");
+                        loader.log(LogLevel.Info, $"Image sprite set and queued for replacement: {texture.name} on {comp.name} {texInfo.OriginalTextureInstanceID}");
                 }
             }
 

@@ -44,7 +44,7 @@ namespace Texture_Replacer
         private static MethodInfo loadSceneMethod = null; // Used in old unity
 
         private static PropertyInfo sceneNameProperty = null;
-        private static String OldSceneId = String.Empty;
+        private static String OldSceneName = String.Empty;
 
         private static GameObject ddolAnchor = null;
         private static int sceneScansRemaining = 0;
@@ -375,12 +375,12 @@ namespace Texture_Replacer
             {
                 try
                 {
-                    var _spriteType = typeof(Sprite);
-                    if (_spriteType != null)
+                    var spriteType = typeof(Sprite);
+                    if (spriteType != null)
                     {
-                        spriteTextureProperty = _spriteType.GetProperty("texture", BindingFlags.Public | BindingFlags.Instance);
-                        spritePivotProperty = _spriteType.GetProperty("pivot", BindingFlags.Public | BindingFlags.Instance);
-                        spritePixelsPerUnitProperty = _spriteType.GetProperty("pixelsPerUnit", BindingFlags.Public | BindingFlags.Instance);
+                        spriteTextureProperty = spriteType.GetProperty("texture", BindingFlags.Public | BindingFlags.Instance);
+                        spritePivotProperty = spriteType.GetProperty("pivot", BindingFlags.Public | BindingFlags.Instance);
+                        spritePixelsPerUnitProperty = spriteType.GetProperty("pixelsPerUnit", BindingFlags.Public | BindingFlags.Instance);
                         loader.log(LogLevel.Info, "Sprite reflection initialized.");
                     }
                 }
@@ -483,7 +483,7 @@ namespace Texture_Replacer
         {
             RetryFailedReflections();
 
-            OldSceneId = GetActiveSceneName();
+            OldSceneName = GetActiveSceneName();
 
             isPerformingGC = true;
 

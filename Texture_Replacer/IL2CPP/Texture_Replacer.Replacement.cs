@@ -95,8 +95,8 @@ namespace Texture_Replacer
                         // Selectable is looked up by name at runtime, so the code still works when
                         // the UI assembly is absent. If the lookup returns null or throws, no
                         // selectable is found and the sprite test above decides the path.
-                        Type t_Selectable = Type.GetType("UnityEngine.UI.Selectable, UnityEngine.UI");
-                        if (t_Selectable != null && texInfo.ImageComponent.GetComponent(Il2CppType.From(t_Selectable)) != null)
+                        Type selectableType = Type.GetType("UnityEngine.UI.Selectable, UnityEngine.UI");
+                        if (selectableType != null && texInfo.ImageComponent.GetComponent(Il2CppType.From(selectableType)) != null)
                         {
                             forceSpecializedPath = true;
                         }
@@ -217,8 +217,8 @@ namespace Texture_Replacer
                     {
                         // This is the same runtime Selectable lookup as in
                         // ProcessTextureReplacement. A failure counts as not selectable.
-                        Type t_Selectable = Type.GetType("UnityEngine.UI.Selectable, UnityEngine.UI");
-                        if (t_Selectable != null && originalTexInfo.ImageComponent.GetComponent(Il2CppType.From(t_Selectable)) != null)
+                        Type selectableType = Type.GetType("UnityEngine.UI.Selectable, UnityEngine.UI");
+                        if (selectableType != null && originalTexInfo.ImageComponent.GetComponent(Il2CppType.From(selectableType)) != null)
                         {
                             isSelectable = true;
                         }

@@ -185,13 +185,13 @@ public partial class Texture_Replacer : MonoBehaviour
 			if (originalToNewTextureMap.TryGetValue(originalId, out Texture texture) && texture != null)
 			{
 				// Use the new FilePath property from ReplacementData
-				string tempFilePath = changedData.FilePath; // Get the full path
+				string filePath = changedData.FilePath; // Get the full path
 				try
 				{
-					if (File.Exists(tempFilePath))
+					if (File.Exists(filePath))
 					{
 						// Use the helper function which handles reflection loading to Texture2D
-						byte[] fileBytes = File.ReadAllBytes(tempFilePath);
+						byte[] fileBytes = File.ReadAllBytes(filePath);
 						// Rewriting pixels in place keeps every existing reference to the
 						// replacement texture valid, so nothing else has to be reset when this
 						// succeeds.
@@ -363,10 +363,10 @@ public partial class Texture_Replacer : MonoBehaviour
 		// it.
 		harmony = new Harmony("com.zenleza.Texture_Replacer.patch");
 
-		int live2dPatches = TryPatchAnima2D();
-		live2dPatches += TryPatchRendererMethods();
+		int patchCount = TryPatchAnima2D();
+		patchCount += TryPatchRendererMethods();
 		// Despite its name this only applies the Live2D patches.
-		live2dPatches += TryPatchUIMethods(); // This now calls TryPatchLive2D
+		patchCount += TryPatchUIMethods(); // This now calls TryPatchLive2D
 		TryPatchRawImage(); // This patches UI.RawImage
 
 		// The anchor object is marked DontDestroyOnLoad so it outlives scene changes.
@@ -447,10 +447,10 @@ public partial class Texture_Replacer : MonoBehaviour
 		int successfulPatches = 0;
 		try
 		{
-			MethodInfo setSpritePrefix = AccessTools.PropertySetter(typeof(SpriteRenderer), nameof(SpriteRenderer.sprite));
-			if (setSpritePrefix != null)
+			MethodInfo setSprite = AccessTools.PropertySetter(typeof(SpriteRenderer), nameof(SpriteRenderer.sprite));
+			if (setSprite != null)
 			{
-				harmony.Patch(setSpritePrefix, postfix: new HarmonyMethod(AccessTools.Method(typeof(SpriteRenderer_Patches), nameof(SpriteRenderer_Patches.SetSprite_Postfix))));
+				harmony.Patch(setSprite, postfix: new HarmonyMethod(AccessTools.Method(typeof(SpriteRenderer_Patches), nameof(SpriteRenderer_Patches.SetSprite_Postfix))));
 				successfulPatches++;
 				loader.log(LogLevel.Info, "Successfully patched: UnityEngine.SpriteRenderer.set_sprite");
 			}

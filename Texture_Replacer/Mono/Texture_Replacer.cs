@@ -48,7 +48,7 @@ namespace Texture_Replacer
         internal static Dictionary<int, string> original_crc32_cache = new Dictionary<int, string>();
         public static string imagesPath { get; set; } = "";
         public static string imagesDumpPath { get; set; } = "";
-        private static String OldSceneId = string.Empty;
+        private static String OldSceneName = string.Empty;
         private static int sceneScansRemaining = 0;
         private static bool IsDoingDump = false;
         private static DateTime? next_check = null;
@@ -798,7 +798,7 @@ namespace Texture_Replacer
 
             try
             {
-                StartCoroutine(DoMain_Iemu());
+                StartCoroutine(DoMainCoroutine());
                 bUseCoroutine = true;
             }
             catch { }
@@ -2564,7 +2564,7 @@ namespace Texture_Replacer
             Texture2D readableTexture = null;
             // The global sRGB write state, the texture format and the active RenderTexture are
             // saved first so the finally block can restore exactly what the game had.
-            bool _sRGBWrite = GL.sRGBWrite;
+            bool previousSRGBWrite = GL.sRGBWrite;
             RenderTextureFormat sourceFormat = (source is RenderTexture rt_source) ? rt_source.format : RenderTextureFormat.Default;
             RenderTexture previousActive = RenderTexture.active;
             try
@@ -2614,7 +2614,7 @@ namespace Texture_Replacer
                 {
                     RenderTexture.ReleaseTemporary(rt);
                 }
-                GL.sRGBWrite = _sRGBWrite;
+                GL.sRGBWrite = previousSRGBWrite;
                 isInsideGetReadable = false;
             }
         }
@@ -2630,8 +2630,8 @@ namespace Texture_Replacer
             {
                 // With no detected constructor, the two-argument form is used, and the texture
                 // gets Unity's default format.
-                var cons1 = typeof(Texture2D).GetConstructor(new Type[] { typeof(int), typeof(int) });
-                return (Texture2D)cons1.Invoke(new object[] { width, height });
+                var constructor = typeof(Texture2D).GetConstructor(new Type[] { typeof(int), typeof(int) });
+                return (Texture2D)constructor.Invoke(new object[] { width, height });
             }
             var parameters = texture2DConstructor.GetParameters();
             if (parameters.Length == 5)
@@ -3587,24 +3587,24 @@ namespace Texture_Replacer
                 {
                     // Signature: public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
                     // If markNonReadable is missing, use the (Texture2D, byte[]) signature
-                    ParameterInfo[] ici_params = LoadImage_ImageConversion.GetParameters();
-                    object res_ici;
+                    ParameterInfo[] parameters = LoadImage_ImageConversion.GetParameters();
+                    object ret;
 
-                    if (ici_params.Length == 3 && ici_params[2].ParameterType == typeof(bool))
+                    if (parameters.Length == 3 && parameters[2].ParameterType == typeof(bool))
                     {
                         // markNonReadable true drops the CPU-side copy after upload. Later CRC or
                         // dump reads then take the GPU path in GetReadableTextureData.
-                        res_ici = LoadImage_ImageConversion.Invoke(null, new object[] { tex, fileData, true });
+                        ret = LoadImage_ImageConversion.Invoke(null, new object[] { tex, fileData, true });
                     }
                     else
                     {
-                        res_ici = LoadImage_ImageConversion.Invoke(null, new object[] { tex, fileData });
+                        ret = LoadImage_ImageConversion.Invoke(null, new object[] { tex, fileData });
                     }
 
-                    if (res_ici is bool res_ici_b)
+                    if (ret is bool success)
                     {
-                        loader.log(LogLevel.Info, $"ImageConversion.LoadImage for '{tex.name}' returned: {res_ici_b}");
-                        return res_ici_b;
+                        loader.log(LogLevel.Info, $"ImageConversion.LoadImage for '{tex.name}' returned: {success}");
+                        return success;
                     }
                     return false;
                 }
@@ -3614,10 +3614,10 @@ namespace Texture_Replacer
                 if (loadImageMethod != null)
                 {
                     object result = loadImageMethod.Invoke(tex, new object[] { fileData });
-                    if (result is bool res_tex2d)
+                    if (result is bool success)
                     {
-                        loader.log(LogLevel.Info, $"Texture2D.LoadImage for '{tex.name}' returned: {res_tex2d}");
-                        return res_tex2d;
+                        loader.log(LogLevel.Info, $"Texture2D.LoadImage for '{tex.name}' returned: {success}");
+                        return success;
                     }
                 }
                 return false;
@@ -3869,7 +3869,7 @@ namespace Texture_Replacer
                 DoMain();
         }
 
-        private IEnumerator DoMain_Iemu()
+        private IEnumerator DoMainCoroutine()
         {
             while (true)
             {
@@ -3995,15 +3995,15 @@ namespace Texture_Replacer
                         } while (DateTime.Now - dtStartLoop < LoopTimeLimit);
 
                         // Display dump count
-                        bool bProcessing = false;
+                        bool finished = false;
                         lock (queueLock)
                         {
                             // This is true once the queue is empty. The completion toast appears
                             // after the last queued texture of a burst and resets the count for
                             // the next burst.
-                            bProcessing = pendingProcessingQueue.Count == 0;
+                            finished = pendingProcessingQueue.Count == 0;
                         }
-                        if (bProcessing && dumped_count > 0)
+                        if (finished && dumped_count > 0)
                         {
                             toast_txt = $"Scene dumping completed. count: {dumped_count}";
                             dtStartToast = DateTime.Now;
@@ -4061,7 +4061,7 @@ namespace Texture_Replacer
                     }
                     // Without the sceneLoaded event, a scene change is detected by comparing names
                     // each idle frame. A change starts a scan pass with cache cleanup.
-                    if (!bUseSceneLoadedEvent && OldSceneId != SceneName)
+                    if (!bUseSceneLoadedEvent && OldSceneName != SceneName)
                     {
                         PrepareForNewSceneScan();
                     }
@@ -4084,9 +4084,9 @@ namespace Texture_Replacer
                             HashSet<GameObject> rootObjects = new HashSet<GameObject>();
                             if(IsSupportSceneManager && getActiveSceneMethod != null && getRootGameObjectsMethod != null && sceneNameProperty != null)
                             {
-                                Type smType = Type.GetType("UnityEngine.SceneManagement.SceneManager, UnityEngine.CoreModule");
-                                var sceneCountProp = smType.GetProperty("sceneCount", BindingFlags.Public | BindingFlags.Static);
-                                var getSceneAtMethod = smType.GetMethod("GetSceneAt", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(int) }, null);
+                                Type sceneManagerType = Type.GetType("UnityEngine.SceneManagement.SceneManager, UnityEngine.CoreModule");
+                                var sceneCountProp = sceneManagerType.GetProperty("sceneCount", BindingFlags.Public | BindingFlags.Static);
+                                var getSceneAtMethod = sceneManagerType.GetMethod("GetSceneAt", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(int) }, null);
 
                                 int sceneCount = (int)sceneCountProp.GetValue(null, null);
                                 for (int i = 0; i < sceneCount; i++)
@@ -4331,17 +4331,17 @@ namespace Texture_Replacer
                                             {
                                                 if (!IsTexturePendingOrProcessed(uiTextureInstanceId))
                                                 {
-                                                    var newUiProcesTexInfo = new TextureInfo(uiSpriteTexture);
+                                                    var texInfo = new TextureInfo(uiSpriteTexture);
                                                     if (isFromSprite)
                                                     {
-                                                        newUiProcesTexInfo.ImageComponent = imageComp;
-                                                        newUiProcesTexInfo.OriginalTextureName = name_image_texture;
+                                                        texInfo.ImageComponent = imageComp;
+                                                        texInfo.OriginalTextureName = name_image_texture;
                                                     }
                                                     else
                                                     {
-                                                        newUiProcesTexInfo.OriginalTextureName = name_image_texture;
+                                                        texInfo.OriginalTextureName = name_image_texture;
                                                     }
-                                                    EnqueueIfNew(newUiProcesTexInfo);
+                                                    EnqueueIfNew(texInfo);
                                                 }
                                             }
                                         }
@@ -4559,15 +4559,15 @@ namespace Texture_Replacer
                                             // submesh graphics on the same transform are not read.
                                             if (!foundTexture && skeletonSubmeshGraphicType != null && skeletonSubmeshGraphicType.IsInstanceOfType(subComp))
                                             {
-                                                Component cr = subComp.GetComponent("CanvasRenderer");
-                                                if (cr != null)
+                                                Component canvasRenderer = subComp.GetComponent("CanvasRenderer");
+                                                if (canvasRenderer != null)
                                                 {
                                                     try
                                                     {
-                                                        MethodInfo getMaterialMethod = cr.GetType().GetMethod("GetMaterial", new Type[] { typeof(int) });
+                                                        MethodInfo getMaterialMethod = canvasRenderer.GetType().GetMethod("GetMaterial", new Type[] { typeof(int) });
                                                         if (getMaterialMethod != null)
                                                         {
-                                                            Material mat = getMaterialMethod.Invoke(cr, new object[] { 0 }) as Material;
+                                                            Material mat = getMaterialMethod.Invoke(canvasRenderer, new object[] { 0 }) as Material;
                                                             if (mat != null)
                                                             {
                                                                 Texture2D submeshMat_tex = null;
@@ -4790,7 +4790,7 @@ namespace Texture_Replacer
         /// </summary>
         private static void PrepareForNewSceneScan()
         {
-            OldSceneId = GetActiveSceneName();
+            OldSceneName = GetActiveSceneName();
             isPerformingGC = true;
             request_sceneScan(true);
         }
