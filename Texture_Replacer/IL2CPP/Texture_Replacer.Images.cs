@@ -197,7 +197,7 @@ namespace Texture_Replacer
                 // in this runtime, not just that the method exists. Any exception leaves async
                 // turned off.
                 Action dummyAction = () => { Thread.Sleep(1); return; };
-                var task = method.Invoke(null, new object[] { dummyAction });
+                method.Invoke(null, new object[] { dummyAction });
 
                 bUseAsync = true;
                 loader.log(LogLevel.Info, "Async Task support detected.");
@@ -499,17 +499,7 @@ namespace Texture_Replacer
 
             if (IntPtr.Size == 4)
             {
-                bool isOversized = false;
                 if (checkWidth > 8192 || checkHeight > 8192)
-                {
-                    isOversized = true;
-                }
-                else
-                {
-                    isOversized = false;
-                }
-                
-                if (isOversized)
                 {
                     loader.log(LogLevel.Info, $"[Texture_Replacer] Skipped processing oversized texture: {source.name} ({checkWidth}x{checkHeight}) to prevent OOM.");
                     return null;
@@ -590,9 +580,7 @@ namespace Texture_Replacer
                 readableTex.ReadPixels(new Rect(0, 0, width, height), 0, 0);
                 readableTex.Apply();
 
-                var encoded = EncodeToPNGEx(readableTex);
-
-                return encoded;
+                return EncodeToPNGEx(readableTex);
             }
             finally
             {
@@ -623,7 +611,7 @@ namespace Texture_Replacer
                 if (parameterType == typeof(bool))
                     return (Texture2D)texture2DConstructor.Invoke(new object[] { width, height, TextureFormat.ARGB32, false, false });
                 else
-                    return (Texture2D)texture2DConstructor.Invoke(new object[] { width, height, TextureFormat.ARGB32, (int)0, false });
+                    return (Texture2D)texture2DConstructor.Invoke(new object[] { width, height, TextureFormat.ARGB32, 0, false });
             }
 
             return (Texture2D)texture2DConstructor.Invoke(new object[] { width, height, TextureFormat.ARGB32, false });

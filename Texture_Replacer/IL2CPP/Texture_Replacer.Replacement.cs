@@ -724,18 +724,17 @@ namespace Texture_Replacer
                     // The same loader works with the two-argument LoadImage and with the overload
                     // that takes an extra bool. When the bool is present, true is passed for it.
                     var parameters = LoadImage_ImageConversion.GetParameters();
-                    object fileData2 = fileData;
                     // The managed array is wrapped as an IL2CPP byte array before the reflected
                     // call.
-                    fileData2 = new Il2CppStructArray<byte>(fileData);
+                    object il2cppFileData = new Il2CppStructArray<byte>(fileData);
                     object ret;
                     if (parameters.Length == 3 && parameters[2].ParameterType == typeof(bool))
                     {
-                        ret = LoadImage_ImageConversion.Invoke(null, new object[] { tex, fileData2, true });
+                        ret = LoadImage_ImageConversion.Invoke(null, new object[] { tex, il2cppFileData, true });
                     }
                     else
                     {
-                        ret = LoadImage_ImageConversion.Invoke(null, new object[] { tex, fileData2 });
+                        ret = LoadImage_ImageConversion.Invoke(null, new object[] { tex, il2cppFileData });
                     }
 
                     if (ret is bool success)

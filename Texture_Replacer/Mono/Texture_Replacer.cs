@@ -2595,9 +2595,7 @@ namespace Texture_Replacer
                 readableTexture.ReadPixels(new Rect(0, 0, width, height), 0, 0);
                 readableTexture.Apply();
 
-                byte[] bytes = EncodeToPNGEx(readableTexture);
-
-                return bytes;
+                return EncodeToPNGEx(readableTexture);
             }
             finally
             {
@@ -4654,7 +4652,7 @@ namespace Texture_Replacer
                                                                     EnqueueIfNew(new TextureInfo(tex)
                                                                     {
                                                                         Renderer = renderer,
-                                                                        Anima2DComponent = a2dComp as Component,
+                                                                        Anima2DComponent = a2dComp,
                                                                         MaterialIndex = 0,
                                                                         PropertyName = "_MainTex"
                                                                     });
