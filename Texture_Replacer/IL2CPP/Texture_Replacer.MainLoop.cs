@@ -64,7 +64,7 @@ namespace Texture_Replacer
                                 // this set, not once per reference.
                                 if (!dumped_instance_ids.Contains(instanceId))
                                 {
-                                    // ✅ 使用候補チェック + フォールバック
+                                    // 使用候補チェック + フォールバック
                                     string texName = CheckCandidateTextureName(texture.name);
                                     // When the texture's own name fails the candidate check, the
                                     // name captured at enqueue time is tried instead, such as a
@@ -259,7 +259,7 @@ namespace Texture_Replacer
                                 
                                 if (IsSupportSceneManager)
                                 {
-                                    // 2. Get all loaded scenes' root objects
+                                    // Get all loaded scenes' root objects
                                     for (int i = 0; i < SceneManager.sceneCount; i++)
                                     {
                                         var scene = SceneManager.GetSceneAt(i);
@@ -272,7 +272,7 @@ namespace Texture_Replacer
                                         }
                                     }
 
-                                    // 3. Get DDOL objects specifically (even if not visible in loaded scenes)
+                                    // Get DDOL objects specifically (even if not visible in loaded scenes)
                                     if (ddolAnchor != null)
                                     {
                                         // Get the scene containing the anchor (which is DDOL)
@@ -366,7 +366,7 @@ namespace Texture_Replacer
                                     {
                                         sceneScansRemaining--;
                                         
-                                        // ✅ GC実行はスキャンが完全に終わってから
+                                        // GC実行はスキャンが完全に終わってから
                                         if (sceneScansRemaining == 0 && isPerformingGC)
                                         {
                                             PerformGC();
@@ -391,7 +391,7 @@ namespace Texture_Replacer
                                 {
                                     if (renderer == null) continue;
 
-                                    // ✅ Skinnedは sharedMaterials を優先（正しいマテリアル情報を取得）
+                                    // Skinnedは sharedMaterials を優先（正しいマテリアル情報を取得）
                                     var materials = renderer.sharedMaterials;
                                     // Material slot i is passed along with the material, so
                                     // replacement can target the same slot later.
@@ -417,7 +417,7 @@ namespace Texture_Replacer
                                     }
                                 }
 
-                                // ✅ SpriteRenderer: sprite.textureを直接処理（Atlas分割スプライト使用時）
+                                // SpriteRenderer: sprite.textureを直接処理（Atlas分割スプライト使用時）
                                 var spriteRenderers = currentTransform.GetComponents<SpriteRenderer>();
                                 foreach (var sr in spriteRenderers)
                                 {
@@ -461,7 +461,7 @@ namespace Texture_Replacer
                                     }
                                 }
 
-                                // ✅ Renderers other than SkinnedMeshRenderer and SpriteRenderer (always process materials)
+                                // Renderers other than SkinnedMeshRenderer and SpriteRenderer (always process materials)
                                 var allRenderers = currentTransform.GetComponents<Renderer>();
                                 foreach (var renderer in allRenderers)
                                 {
@@ -480,7 +480,7 @@ namespace Texture_Replacer
                                 }
 
 
-                                // ✅ UGUIImage（Unity.UI.Image）の処理
+                                // UGUIImage（Unity.UI.Image）の処理
                                 if (imageType != null)
                                 {
                                     var images = currentTransform.GetComponents<Image>();
@@ -531,7 +531,7 @@ namespace Texture_Replacer
                                                     lock(queueLock) { gc_seen_ids.Add(id); }
                                                 }
 
-                                                // ✅ 候補チェック後にキューイング
+                                                // 候補チェック後にキューイング
                                                 if (bOnDumping || IsReplacementCandidate(candidateName))
                                                 {
                                                     if (!IsTexturePendingOrProcessed(id))
@@ -558,7 +558,7 @@ namespace Texture_Replacer
                                     }
                                 }
 
-                                // ✅ UGUIRawImage（Unity.UI.RawImage）の処理
+                                // UGUIRawImage（Unity.UI.RawImage）の処理
                                 if (rawImageType != null)
                                 {
                                     try
@@ -574,13 +574,13 @@ namespace Texture_Replacer
                                                 {
                                                     int id = GetTextureId(tex);
                                                     
-                                                    // ✅ IL2CPP対応: lock中にIsReplacementCandidateを呼ばない
+                                                    // IL2CPP対応: lock中にIsReplacementCandidateを呼ばない
                                                     if (isPerformingGC)
                                                     {
                                                         lock(queueLock) { gc_seen_ids.Add(id); }
                                                     }
 
-                                                    // ✅ 候補チェック後にキューイング
+                                                    // 候補チェック後にキューイング
                                                     if (bOnDumping || IsReplacementCandidate(tex))
                                                     {
                                                         if (!IsTexturePendingOrProcessed(id))
@@ -599,7 +599,7 @@ namespace Texture_Replacer
                                     catch { /* Ignore RawImage component access issues */ } 
                                 }
                                 
-                                // ✅ Cubism (Live2D) Support
+                                // Cubism (Live2D) Support
                                 if (cubismRendererType != null && cubismGetMainTextureMethod != null)
                                 {
                                     try
@@ -616,13 +616,13 @@ namespace Texture_Replacer
                                             {
                                                 int id = GetTextureId(tex);
 
-                                                // ✅ IL2CPP対応: lock中にIsReplacementCandidateを呼ばない
+                                                // IL2CPP対応: lock中にIsReplacementCandidateを呼ばない
                                                 if (isPerformingGC)
                                                 {
                                                     lock(queueLock) { gc_seen_ids.Add(id); }
                                                 }
 
-                                                // ✅ 候補チェック後にキューイング
+                                                // 候補チェック後にキューイング
                                                 if (bOnDumping || IsReplacementCandidate(tex))
                                                 {
                                                     if (!IsTexturePendingOrProcessed(id))
@@ -691,7 +691,7 @@ namespace Texture_Replacer
 
                                                 try
                                                 {
-                                                    // METHOD 1: SkeletonDataAsset -> AtlasAssets (materials)
+                                                    // SkeletonDataAsset -> AtlasAssets (materials)
                                                     if (skeletonDataAssetProperty != null)
                                                     {
                                                         if (atlasAssetsField != null || atlasAssetsProp != null)
@@ -733,13 +733,13 @@ namespace Texture_Replacer
                                                                                         var tex = mat.mainTexture;
                                                                                         int id = GetTextureId(tex);
                                                                                         
-                                                                                        // ✅ IL2CPP対応: lock中にIsReplacementCandidateを呼ばない
+                                                                                        // IL2CPP対応: lock中にIsReplacementCandidateを呼ばない
                                                                                         if (isPerformingGC)
                                                                                         {
                                                                                             lock(queueLock) { gc_seen_ids.Add(id); }
                                                                                         }
 
-                                                                                        // ✅ 候補チェック後にキューイング
+                                                                                        // 候補チェック後にキューイング
                                                                                         if (bOnDumping || IsReplacementCandidate(tex))
                                                                                         {
                                                                                             if (!IsTexturePendingOrProcessed(id))
@@ -777,7 +777,7 @@ namespace Texture_Replacer
                                                 }
                                                 
                                                 
-                                                // METHOD 0: Try overrideTexture / mainTexture (Best for stable runtime texture)
+                                                // Try overrideTexture / mainTexture (Best for stable runtime texture)
                                                 try 
                                                 {
                                                     // Fallback order: override texture, then the
@@ -807,7 +807,7 @@ namespace Texture_Replacer
                                                         }
                                                     }
 
-                                                    // METHOD 2: Material Property (Fallback)
+                                                    // Material Property (Fallback)
                                                     if (!processedAny && skeletonGraphicMaterialProperty != null)
                                                     {
                                                         var matObj = skeletonGraphicMaterialProperty.GetValue(comp, null);
@@ -868,7 +868,7 @@ namespace Texture_Replacer
                                     catch { }
                                 }
                                 
-                                // ✅ Anima2D (SpriteMesh) Support
+                                // Anima2D (SpriteMesh) Support
                                 if (animaSpriteMeshInstanceType != null)
                                 {
                                     try

@@ -595,8 +595,8 @@ namespace Texture_Replacer
             string _originalTextureName = null;
 
             public int CubismTextureIndex { get; set; } = 0; // Live2D specific
-            public int MaterialIndex { get; set; } // Added for updating the correct material
-            public string PropertyName { get; set; } // Added for updating the correct property
+            public int MaterialIndex { get; set; }
+            public string PropertyName { get; set; }
 
             /// <summary>
             /// Gets the original texture.

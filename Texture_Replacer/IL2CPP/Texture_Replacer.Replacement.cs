@@ -171,7 +171,7 @@ namespace Texture_Replacer
             // they never reach this branch.
             bool targetedMaterialReplacement = originalTexInfo.Renderer != null && !string.IsNullOrEmpty(originalTexInfo.PropertyName) && originalTexInfo.MaterialIndex >= 0;
 
-            // 1. Try to replace using materialIndex and propertyName
+            // Try to replace using materialIndex and propertyName
             if (targetedMaterialReplacement &&
                 originalTexInfo.Renderer.sharedMaterials.Length > originalTexInfo.MaterialIndex)
             {
@@ -197,7 +197,7 @@ namespace Texture_Replacer
             // material was null, nothing is swapped here. The bookkeeping below still runs.
             if (!targetedMaterialReplacement)
             {
-                // 2. RawImage component (No material instance, uses .texture property)
+                // RawImage component (No material instance, uses .texture property)
                 if (originalTexInfo.RawImageComponent != null)
                 {
                     if (originalTexInfo.RawImageComponent is UnityEngine.UI.RawImage rawImage)
@@ -209,7 +209,7 @@ namespace Texture_Replacer
                     }
                 }
 
-                // 4. Image component (UGUI Sprite)
+                // Image component (UGUI Sprite)
                 else if (originalTexInfo.ImageComponent != null && newTex2D != null)
                 {
                     bool isSelectable = false;
@@ -388,7 +388,7 @@ namespace Texture_Replacer
                     }
                 }
 
-                // 5. CanvasRenderer component
+                // CanvasRenderer component
                 else if (originalTexInfo.CanvasRendererComponent != null)
                 {
                     Component crComp = originalTexInfo.CanvasRendererComponent;
@@ -416,7 +416,7 @@ namespace Texture_Replacer
                         }
                     }
                 }
-                // 6. SpriteRenderer (Standard 2D)
+                // SpriteRenderer (Standard 2D)
                 else if (originalTexInfo.Renderer is SpriteRenderer sr && newTex2D != null)
                 {
                     try
@@ -498,7 +498,7 @@ namespace Texture_Replacer
                     }
                 }
 
-                // 7. SpinePro SkeletonGraphic component (Atlas Material)
+                // Spine SkeletonGraphic component (Atlas Material)
                 else if (originalTexInfo.SkeletonGraphicComponent != null)
                 {
                     // This branch runs only when all of the reflected Spine members resolved.
@@ -575,7 +575,7 @@ namespace Texture_Replacer
                         }
                     }
                 }
-                // 8. Live2D (CubismRenderController) - Special handling for MainTexture
+                // Live2D (CubismRenderController) - Special handling for MainTexture
                 else if (originalTexInfo.CubismRendererComponent != null && originalTexInfo.MaterialIndex == -6)
                 {
                     // Always apply immediately for visual feedback, then ensure persistence via Hooks

@@ -14,7 +14,7 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.InteropServices;
-using System.Text.RegularExpressions; // Added for CRC32 filename check
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
@@ -184,7 +184,6 @@ public partial class Texture_Replacer : MonoBehaviour
 			// Update Texture Pixels
 			if (originalToNewTextureMap.TryGetValue(originalId, out Texture texture) && texture != null)
 			{
-				// Use the new FilePath property from ReplacementData
 				string filePath = changedData.FilePath; // Get the full path
 				try
 				{
@@ -366,7 +365,7 @@ public partial class Texture_Replacer : MonoBehaviour
 		int patchCount = TryPatchAnima2D();
 		patchCount += TryPatchRendererMethods();
 		// Despite its name this only applies the Live2D patches.
-		patchCount += TryPatchUIMethods(); // This now calls TryPatchLive2D
+		patchCount += TryPatchUIMethods();
 		TryPatchRawImage(); // This patches UI.RawImage
 
 		// The anchor object is marked DontDestroyOnLoad so it outlives scene changes.
@@ -388,7 +387,6 @@ public partial class Texture_Replacer : MonoBehaviour
             loader.log(LogLevel.Info, $"Error in OnSceneLoaded event handler: {ex}");
         }
     }
-    // --- Extracted Unity Texture Loading Patches ---
     private int TryPatchUnityTextureLoading()
 	{
 		int successfulPatches = 0;
