@@ -329,8 +329,8 @@ namespace Texture_Replacer
             int removedReplaced = replaced_instance_ids.RemoveWhere(id => !keepIDs.Contains(id));
 
             // Remove 'replaced_texture_names' entries whose ID is no longer in 'replaced_instance_ids'
-            var keysToRemove2 = replaced_texture_names.Keys.Where(k => !replaced_instance_ids.Contains(k)).ToList();
-            foreach (var k in keysToRemove2)
+            var nameKeysToRemove = replaced_texture_names.Keys.Where(k => !replaced_instance_ids.Contains(k)).ToList();
+            foreach (var k in nameKeysToRemove)
             {
                 replaced_texture_names.Remove(k);
             }
